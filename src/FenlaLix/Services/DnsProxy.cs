@@ -81,6 +81,15 @@ public sealed class DnsProxy : IDisposable
     // Tunnel-domain IP callback: resolved IPs of common sites go through VPN
     public Action<string>? OnTunnelIp;
 
+    // Upstream resolvers: domestic ones for China-list domains, public ones for all others
+    public IPEndPoint[] DomesticUpstreams =
+        [new IPEndPoint(IPAddress.Parse("223.5.5.5"), 53),
+         new IPEndPoint(IPAddress.Parse("119.29.29.29"), 53)];
+
+    public IPEndPoint[] PublicUpstreams =
+        [new IPEndPoint(IPAddress.Parse("8.8.8.8"), 53),
+         new IPEndPoint(IPAddress.Parse("8.8.4.4"), 53)];
+
     public bool Start()
     {
         try
@@ -131,11 +140,7 @@ public sealed class DnsProxy : IDisposable
             string domain = ExtractDomain(query);
             bool isDomestic = IsChinaDomain(domain);
 
-            IPEndPoint[] upstreams = isDomestic
-                ? [new IPEndPoint(IPAddress.Parse("223.5.5.5"), 53),
-                   new IPEndPoint(IPAddress.Parse("119.29.29.29"), 53)]
-                : [new IPEndPoint(IPAddress.Parse("8.8.8.8"), 53),
-                   new IPEndPoint(IPAddress.Parse("8.8.4.4"), 53)];
+            IPEndPoint[] upstreams = isDomestic ? DomesticUpstreams : PublicUpstreams;
 
             byte[] resp = await ResolveAsync(query, upstreams, _cts.Token).ConfigureAwait(false);
             if (_cts.IsCancellationRequested)
