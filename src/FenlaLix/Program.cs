@@ -34,8 +34,9 @@ public static class Program
 
         // Run until Ctrl+C or SIGTERM
         var stop = new TaskCompletionSource();
-        using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, c => { c.Cancel = true; stop.TrySetResult(); });
-        using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stop.TrySetResult(); });
+        Action<PosixSignalContext> onSignal = c => { c.Cancel = true; stop.TrySetResult(); };
+        using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, onSignal);
+        using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, onSignal);
         await stop.Task;
         return 0;
     }
