@@ -71,6 +71,10 @@ public sealed class DnsProxyTests : IDisposable
         Assert.Empty(_vpn);
         Assert.Empty(_direct);
         Assert.Equal(0, _domestic1.Received + _domestic2.Received);
+
+        // With no tunnel callback set, a tunnel-list query is still answered.
+        _proxy.OnTunnelIp = null;
+        Assert.Equal(new[] { "203.0.113.1", "203.0.113.2" }, AnswerIps(await AskAsync("www.youtube.com", 1)));
     }
 
     [Fact]

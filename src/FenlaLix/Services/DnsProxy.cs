@@ -146,10 +146,8 @@ public sealed class DnsProxy : IDisposable
             if (_cts.IsCancellationRequested)
                 return;
 
-            if (IsTunnelDomain(domain))
+            if (IsTunnelDomain(domain) && OnTunnelIp != null)
             {
-                if (OnTunnelIp is null)
-                    return;
                 foreach (string ip in ExtractARecords(resp))
                     OnTunnelIp(ip);
             }
