@@ -277,7 +277,7 @@ public sealed class DnsProxy : IDisposable
             // NAME
             while (off < data.Length)
             {
-                int nb = data[off] & 0xFF;
+                int nb = data[off];
                 if (nb == 0) { off++; break; }
                 if (nb >= 0xC0) { off += 2; break; }
                 off += nb + 1;
@@ -287,7 +287,7 @@ public sealed class DnsProxy : IDisposable
             int rdlen = (data[off + 8] << 8) | data[off + 9];
             int rEnd = off + 10 + rdlen;
             if (rtype == 1 && rdlen == 4 && rEnd <= data.Length)
-                yield return $"{data[off + 10] & 0xFF}.{data[off + 11] & 0xFF}.{data[off + 12] & 0xFF}.{data[off + 13] & 0xFF}";
+                yield return $"{data[off + 10]}.{data[off + 11]}.{data[off + 12]}.{data[off + 13]}";
             off = rEnd;
         }
     }
